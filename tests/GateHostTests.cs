@@ -58,6 +58,24 @@ public class GateHostTests
     }
 
     [Fact]
+    public void StartLoadsTheBundledPageAndCloseAsksItOnlyWhenReady()
+    {
+        GateHost host = Shown();
+        Assert.True((bool)typeof(GateHost).GetField("Ready", Inner).GetValue(host));
+        host.Close();
+        Assert.Contains("#download", output.ToString());
+        Assert.False(host.IsDisposed);
+        Web(host).Input("false");
+        Until(() => host.IsDisposed);
+        Assert.True(host.IsDisposed);
+
+        host = Shown();
+        Web(host).Navigate("https://gate.local/missing.html");
+        host.Close();
+        Assert.True(host.IsDisposed);
+    }
+
+    [Fact]
     public void PageIsConfinedToGateLocal()
     {
         CoreWebView2 web = Web(Shown());
