@@ -17,6 +17,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
     public enum CoreWebView2WebResourceContext { All }
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public class CoreWebView2Environment
     {
@@ -39,7 +40,11 @@ namespace Microsoft.Web.WebView2.Core
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs { public string Uri; public bool Cancel; }
-    public class CoreWebView2NavigationCompletedEventArgs : EventArgs { public bool IsSuccess; }
+    public class CoreWebView2NavigationCompletedEventArgs : EventArgs
+    {
+        public bool IsSuccess;
+        public CoreWebView2WebErrorStatus WebErrorStatus;
+    }
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs { public string Uri; public bool Handled; }
     public class CoreWebView2PermissionRequestedEventArgs : EventArgs { public CoreWebView2PermissionState State; }
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs { public string Source, WebMessageAsJson; }
@@ -122,7 +127,8 @@ namespace Microsoft.Web.WebView2.Core
                 Source = uri;
                 success = Request("GET", uri) == "200";
             }
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = success });
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = success,
+                WebErrorStatus = starting.Cancel ? CoreWebView2WebErrorStatus.OperationCanceled : CoreWebView2WebErrorStatus.Unknown });
             return starting.Cancel ? "cancelled" : "IsSuccess " + success;
         }
 

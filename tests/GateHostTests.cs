@@ -62,6 +62,7 @@ public class GateHostTests
     {
         GateHost host = Shown();
         Assert.True((bool)typeof(GateHost).GetField("Ready", Inner).GetValue(host));
+        Assert.Equal("cancelled", Web(host).Navigate("https://other.example/"));
         host.Close();
         Assert.Contains("#download", output.ToString());
         Assert.False(host.IsDisposed);
