@@ -1,8 +1,9 @@
 /*
  * Hosts a bundled web app in a WebView2 window and confines it to a mapped virtual host. The Shown
  * handler runs Start, which installs navigation, request, permission and download filters and
- * binds the feedback bridge before loading the start page. NavigationCompleted sets Ready, unless the
- * navigation was cancelled, which Closing reads along with the close flags to decide whether to ask the page about unsaved edits.
+ * binds the feedback bridge before loading the start page. NavigationCompleted sets Ready unless the
+ * navigation was cancelled; Closing reads Ready along with the close flags to decide whether to ask
+ * the page about unsaved edits.
  */
 using System;
 using System.Drawing;
@@ -18,8 +19,8 @@ internal class GateHost : Form
 {
     readonly WebView2 View = new WebView2();
     /// <summary>
-    /// Ready holds whether the latest navigation that was not cancelled succeeded; CloseAllowed lets the next close pass
-    /// unchecked; ClosingNow marks a close check that is still awaiting the page.
+    /// Ready holds whether the latest navigation that was not cancelled succeeded; CloseAllowed lets
+    /// the next close pass unchecked; ClosingNow marks a close check that is still awaiting the page.
     /// </summary>
     bool Ready, ClosingNow, CloseAllowed;
 
