@@ -2,8 +2,8 @@
  * Hosts a bundled web app in a WebView2 window and confines it to a mapped virtual host. The Shown
  * handler runs Start, which installs navigation, request, permission and download filters and
  * binds the feedback bridge before loading the start page. NavigationCompleted sets Ready unless the
- * navigation was cancelled; Closing reads Ready along with the close flags to decide whether to ask
- * the page about unsaved edits.
+ * navigation was cancelled; ConfirmClose reads Ready along with the close flags to decide whether
+ * to ask the page about unsaved edits.
  */
 using System;
 using System.Drawing;
@@ -47,7 +47,7 @@ internal class GateHost : Form
         MinimumSize = new Size(750, 550);
         View.Dock = DockStyle.Fill;
         Controls.Add(View);
-        // Start runs once the window is visible; if it fails, CloseAllowed lets Closing pass
+        // Start runs once the window is visible; if it fails, CloseAllowed lets ConfirmClose pass
         // without asking the page.
         Shown += async (s, e) =>
         {
@@ -59,7 +59,7 @@ internal class GateHost : Form
                 Close();
             }
         };
-        FormClosing += Closing;
+        FormClosing += ConfirmClose;
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ internal class GateHost : Form
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Reliability", "CA2000")]
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Critical Code Smell", "S4586")]
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Design", "MA0051")]
-    async void Closing(object sender, FormClosingEventArgs e)
+    async void ConfirmClose(object sender, FormClosingEventArgs e)
     {
         if (CloseAllowed || !Ready) { return; }
         // The cancel must be set before the first await, because the form reads e.Cancel as soon
