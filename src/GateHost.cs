@@ -34,7 +34,7 @@ internal class GateHost : Form
         catch (Exception exception)
         {
             Environment.ExitCode = 1;
-            System.Windows.Forms.MessageBox.Show(exception.Message, "GATE could not open", MessageBoxButtons.OK,
+            MessageBox.Show(exception.Message, "GATE could not open", MessageBoxButtons.OK,
                 MessageBoxIcon.Error);
         }
     }
@@ -153,8 +153,7 @@ internal class GateHost : Form
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Critical Code Smell", "S4584")]
     void Downloading(object sender, CoreWebView2DownloadStartingEventArgs e)
     {
-        string uri=e.DownloadOperation.Uri;
-        if (!uri.StartsWith("blob:https://gate.local/",StringComparison.Ordinal)) { e.Cancel = true; return; }
+        if (!e.DownloadOperation.Uri.StartsWith("blob:https://gate.local/", StringComparison.Ordinal)) { e.Cancel = true; return; }
         string name = Path.GetFileName(e.ResultFilePath);
         // For example, report.PDF lowers to .pdf, which offers PDF documents with pdf as the
         // default extension; an extension not listed cancels the download.

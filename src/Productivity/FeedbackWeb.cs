@@ -28,7 +28,7 @@ internal static class FeedbackWeb
             {
                 string json = e.WebMessageAsJson;
                 // A plain text check skips unrelated messages before full parsing.
-                if (json.IndexOf("\"feedbackRequest\"", System.StringComparison.Ordinal) < 0) { return; }
+                if (json.IndexOf("\"feedbackRequest\"", StringComparison.Ordinal) < 0) { return; }
                 var message = store.Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
                 if (message == null || !message.ContainsKey("feedbackRequest")) { return; }
                 id = message["feedbackRequest"] as string;
